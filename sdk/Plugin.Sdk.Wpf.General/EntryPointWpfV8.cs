@@ -5,6 +5,8 @@ using System.Reflection;
 using Autofac;
 using Autofac.Core;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.General.Interfaces;
 using Plugin.Sdk.Implementations;
@@ -42,7 +44,7 @@ public abstract class EntryPointWpfV8<TPlugin, TConstants> : IFrontPlugin
             builder.RegisterInstance(PluginContext.Notifications).ExternallyOwned();
             builder.RegisterInstance(PluginContext.Integration).ExternallyOwned();
             builder.RegisterInstance(PluginContext.Operations.AuthenticateByPin(constants.IikoUserPin));
-            builder.RegisterInstance<IAppCache>(new CachingService());
+            builder.RegisterInstance<IAppCache>(new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions()))));
             builder.RegisterGeneric(typeof(RemoteConfigurationService<>)).SingleInstance();
             builder.RegisterType<ExternalDataService>().As<IExternalDataService>().SingleInstance();
             builder.RegisterType<DialogService>().As<IDialogService>().SingleInstance();

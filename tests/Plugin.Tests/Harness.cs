@@ -77,6 +77,10 @@ public sealed class Harness : IDisposable
         return order;
     }
 
+    /// <summary>Calls the plug-in's YandexQuickPay operation through the host, as another plug-in does.</summary>
+    public T Call<T>(string operation, object content) =>
+        JsonConvert.DeserializeObject<T>(Front.CallExternalOperation("YandexQuickPay", operation, JsonConvert.SerializeObject(content), "test"));
+
     public Order Order(Guid id) => Front.Orders.Single(x => x.Id == id);
 
     public string Data(Order order, string key) => Front.TryGetOrderExternalDataByKey(order, key);
