@@ -81,7 +81,19 @@ public abstract class EntryPointWpfV8<TPlugin, TConstants> : IFrontPlugin
     {
         static bool IsView(Type type) => typeof(IRoutableViewModel).IsAssignableFrom(type) || typeof(IViewFor).IsAssignableFrom(type);
 
-        // The public types that load here: where WPF is missing, the views are left out and the rest still runs.
+        // The public types that load here: where WPF is missing, the views do not load and the rest still runs.
+        static bool Loads(Type type)
+        {
+            try
+            {
+                return type is { IsPublic: true } && (IsView(type) || type.IsClass);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
+        }
+
         Type[] types;
         try
         {
@@ -89,20 +101,10 @@ public abstract class EntryPointWpfV8<TPlugin, TConstants> : IFrontPlugin
         }
         catch (ReflectionTypeLoadException e)
         {
-            types = e.Types.Where(x =>
-            {
-                try
-                {
-                    return x != null && (IsView(x) || true);
-                }
-                catch (TypeLoadException)
-                {
-                    return false;
-                }
-            }).ToArray();
+            types = e.Types;
         }
 
-        types = types.Where(x => x.IsPublic).ToArray();
+        types = types.Where(Loads).ToArray();
         builder.RegisterTypes(types).Where(x => !IsView(x)).AsSelf().AsImplementedInterfaces().SingleInstance();
         builder.RegisterTypes(types).Where(IsView).AsSelf().AsImplementedInterfaces();
         foreach (var module in types.Where(x => typeof(IModule).IsAssignableFrom(x) && !x.IsAbstract))
