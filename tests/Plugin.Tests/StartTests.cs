@@ -41,6 +41,12 @@ public class StartTests
         System.Threading.Thread.Sleep(2500);
 
         Assert.False(harness.Front.ScanBarcode("hello", harness.AddOrder(100)));
+        while (Harness.SailPlay.TagRequests.TryDequeue(out _))
+        {
+        }
+
+        harness.Resolve<TagsWorker>().Elapsed();
+        Assert.Empty(Harness.SailPlay.TagRequests);
         Assert.Empty(harness.Front.Messages);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reactive;
 using System.Reactive.Linq;
 using Plugin.Sdk.Wpf.ViewModels;
@@ -40,5 +41,24 @@ public abstract class DialogViewModel : ReactiveObject, IRoutableViewModel
         {
             HostScreen.Router.NavigateBack.Execute().Subscribe();
         }
+    }
+}
+
+/// <summary>A screen where items are chosen: Apply hands the chosen items to onApply.</summary>
+public abstract class ChoiceViewModel<TItem> : DialogViewModel
+{
+    private readonly Action<List<TItem>> _onApply;
+
+    protected ChoiceViewModel(IScreen screen, Action<List<TItem>> onApply) : base(screen)
+    {
+        _onApply = onApply;
+    }
+
+    public List<TItem> Items { get; } = new();
+
+    protected override void Apply()
+    {
+        _onApply(Items);
+        base.Apply();
     }
 }

@@ -19,39 +19,17 @@ namespace Plugin.App.Wpf.ViewModels
         }
     }
 
-    public class PromocodeEditViewModel : DialogViewModel
+    public class PromocodeEditViewModel : ChoiceViewModel<PromocodeModel>
     {
-        private readonly Action<List<PromocodeModel>> _onApply;
-
-        public PromocodeEditViewModel(IScreen screen, IViewManager viewManager, IOrder order, string phone, Action<List<PromocodeModel>> onApply) : base(screen)
+        public PromocodeEditViewModel(IScreen screen, IViewManager viewManager, IOrder order, string phone, Action<List<PromocodeModel>> onApply) : base(screen, onApply)
         {
-            _onApply = onApply;
-        }
-
-        public List<PromocodeModel> Promocodes { get; } = new();
-
-        protected override void Apply()
-        {
-            _onApply(Promocodes);
-            base.Apply();
         }
     }
 
-    public class TagsEditViewModel : DialogViewModel
+    public class TagsEditViewModel : ChoiceViewModel<TagModel>
     {
-        private readonly Action<List<TagModel>> _onApply;
-
-        public TagsEditViewModel(IScreen screen, IViewManager viewManager, string phone, string card, Action<List<TagModel>> onApply) : base(screen)
+        public TagsEditViewModel(IScreen screen, IViewManager viewManager, string phone, string card, Action<List<TagModel>> onApply) : base(screen, onApply)
         {
-            _onApply = onApply;
-        }
-
-        public List<TagModel> Tags { get; } = new();
-
-        protected override void Apply()
-        {
-            _onApply(Tags);
-            base.Apply();
         }
     }
 
