@@ -46,8 +46,10 @@ public class YandexPayTests
         harness.Front.PayOrder(order, true, null);
 
         Assert.Equal(OrderStatus.Closed, harness.Order(order.Id).Status);
+        Assert.True(harness.Order(order.Id).ExternalData[YPayService.YPayOrderIdKey].IsPublic);
         var yandexOrderId = yPayService.GetOrderId(order, harness.Front);
         Assert.Equal(Harness.YandexPay.Transactions.Values.Single(x => x.OrderId == order.Id).YandexOrderId, yandexOrderId);
+        Assert.False(harness.Order(order.Id).ExternalData[YPayService.YPayOrderIdKey].IsPublic);
         Assert.Equal("YAQR-J7", yPayService.GetToken(order, harness.Front));
     }
 

@@ -14,7 +14,7 @@ public sealed class ExternalDataService : IExternalDataService
     private readonly IOperationService _operationService;
     private readonly ICredentials _credentials;
     private readonly ConcurrentDictionary<(Guid OrderId, string Key), string> _ram = new();
-    private readonly ConcurrentDictionary<(Guid OrderId, string Key), IOperationService> _privateWhenClosed = new();
+    private readonly ConcurrentDictionary<(Guid OrderId, string Key), bool> _privateWhenClosed = new();
 
     public ExternalDataService(IOperationService operationService, ICredentials credentials)
     {
@@ -25,9 +25,9 @@ public sealed class ExternalDataService : IExternalDataService
     public string TryGetOrderExternalData(string key, IOrder order)
     {
         var value = _ram.TryGetValue((order.Id, key), out var cached) ? cached : _operationService.TryGetOrderExternalDataByKey(order, key);
-        if (order.Status == OrderStatus.Closed && value != null && _privateWhenClosed.TryRemove((order.Id, key), out var operationService))
+        if (order.Status == OrderStatus.Closed && value != null && _privateWhenClosed.TryRemove((order.Id, key), out _))
         {
-            operationService.AddOrderExternalData(key, value, false, order, _credentials);
+            _operationService.AddOrderExternalData(key, value, false, order, _credentials);
         }
 
         return value;
@@ -43,7 +43,7 @@ public sealed class ExternalDataService : IExternalDataService
 
         if (options is { IsPublic: true, SwitchPublicToPrivateWhenOrderClosed: true })
         {
-            _privateWhenClosed[(order.Id, key)] = _operationService;
+            _privateWhenClosed[(order.Id, key)] = true;
         }
 
         if (string.IsNullOrEmpty(value))
