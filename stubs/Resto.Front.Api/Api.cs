@@ -55,7 +55,6 @@ namespace Resto.Front.Api
     public interface IExternalPaymentProcessor
     {
         string PaymentSystemKey { get; }
-        string PaymentSystemName { get; }
         void Pay(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IOperationService operationService, IViewManager viewManager);
     }
 

@@ -17,7 +17,6 @@ namespace Resto.Front.Api.Data.Security
 {
     public interface ICredentials
     {
-        string UserName { get; }
     }
 }
 
@@ -58,7 +57,6 @@ namespace Resto.Front.Api.Data.Orders
         IProduct Product { get; }
         decimal Amount { get; }
         decimal Price { get; }
-        string Comment { get; }
     }
 }
 
@@ -81,7 +79,6 @@ namespace Resto.Front.Api.Data.Payments
         decimal Sum { get; }
         PaymentItemStatus Status { get; }
         bool IsExternal { get; }
-        string AdditionalData { get; }
     }
 
     [Serializable]
@@ -160,7 +157,6 @@ namespace Resto.Front.Api.Data.Organization.Sections
 {
     public interface IRestaurantSection : IEntity
     {
-        string Name { get; }
     }
 }
 

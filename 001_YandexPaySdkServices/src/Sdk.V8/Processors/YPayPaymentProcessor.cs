@@ -20,8 +20,6 @@ public sealed class YPayPaymentProcessor : IExternalPaymentProcessor
 
     public string PaymentSystemKey => "YandexPay_QuickPayment";
 
-    public string PaymentSystemName => "Yandex Pay";
-
     public void Pay(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IOperationService operationService, IViewManager viewManager)
     {
         if (_yPayService.AddYOrderId(order, transactionId, operationService) == null)
