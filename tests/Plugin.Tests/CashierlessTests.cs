@@ -90,6 +90,8 @@ public class CashierlessTests
         finally
         {
             socat.Kill();
+            File.Delete("/dev/ttyUSB70");
+            File.Delete("/dev/ttyUSB71");
         }
     }
 
