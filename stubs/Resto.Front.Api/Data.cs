@@ -108,16 +108,13 @@ namespace Resto.Front.Api.Data.Search
 {
     public enum SearchType
     {
-        Exact,
         Substring
     }
 
     [Flags]
     public enum ClientFields
     {
-        Name = 1,
-        Phone = 2,
-        CardNumber = 4
+        CardNumber = 1
     }
 }
 

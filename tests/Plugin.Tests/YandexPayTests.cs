@@ -117,6 +117,13 @@ public class YandexPayTests
         Assert.Contains(client.Id, harness.Order(order.Id).Customers);
         Assert.Equal(client.Id.ToString(), harness.Data(order, OrderExtensions.TokenClientIdKey));
         Assert.Empty(harness.Front.Messages);
+
+        var byCard = new Client { Name = "Иван", CardNumber = "7700108" };
+        harness.Front.Clients.Add(byCard);
+        Harness.YandexPay.QrCodes["YAQR-J8-CARD"] = "7700108";
+        var other = harness.AddOrder(300);
+        Assert.True(harness.Front.ScanBarcode("YAQR-J8-CARD", other));
+        Assert.Equal(new[] { byCard.Id }, harness.Order(other.Id).Customers);
     }
 
     [Fact]

@@ -180,13 +180,8 @@ namespace Resto.Front.Api.Host
 
         private static string Digits(string value) => new(value.Where(char.IsDigit).ToArray());
 
-        public IReadOnlyList<IClient> SearchClients(string text, ICredentials credentials, SearchType searchType, ClientFields fields)
-        {
-            bool Match(string value) => value != null && (searchType == SearchType.Exact ? value == text : value.Contains(text));
-            return Clients.Where(x => fields.HasFlag(ClientFields.Name) && Match(x.Name)
-                                      || fields.HasFlag(ClientFields.Phone) && x.Phones.Any(p => Match(p.Value))
-                                      || fields.HasFlag(ClientFields.CardNumber) && Match(x.CardNumber)).ToList();
-        }
+        public IReadOnlyList<IClient> SearchClients(string text, ICredentials credentials, SearchType searchType, ClientFields fields) =>
+            Clients.Where(x => fields.HasFlag(ClientFields.CardNumber) && x.CardNumber?.Contains(text) == true).ToList();
 
         public IReadOnlyList<IPaymentType> GetPaymentTypes() => PaymentTypes;
 
