@@ -41,7 +41,8 @@ public class CashierlessTests
         Assert.Equal(OrderStatus.Closed, paid.Status);
         Assert.Equal(new[] { harness.Points, harness.Card, harness.YandexPayType }, paid.PaymentItems.Select(x => x.Type));
         Assert.Equal(400, paid.PaymentItems.Last().Sum);
-        // The paid-order notification is a WPF window: under Mono it throws inside the handler's try, which logs it.
+        // Only because Mono has no WPF: the paid-order notification throws inside the handler's try, which publishes
+        // PLUGIN.PAYMENT_FAILED; in iikoFront it shows on the plug-in's UI thread and nothing is published.
         Assert.All(failures, x => Assert.Equal("PLUGIN.PAYMENT_FAILED", x.Code));
     }
 

@@ -1,8 +1,11 @@
 using System;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using Autofac;
 using Autofac.Core;
 using Plugin.Sdk.Wpf.Enums;
@@ -14,9 +17,32 @@ using Splat;
 
 namespace Plugin.Sdk.Wpf.Services;
 
-/// <summary>Dialogs in WPF windows on the host's UI thread; a view is the plug-in's IViewFor of the view model.</summary>
+/// <summary>Dialogs in WPF windows on the plug-in's UI thread; a view is the plug-in's IViewFor of the view model.</summary>
 public sealed class DialogService : IDialogService
 {
+    /// <summary>
+    /// The host calls the plug-in on threads that are not STA, so the first dialog starts one STA thread with a WPF
+    /// application, unless the process has one: its dispatcher runs every dialog of the plug-in from then on.
+    /// </summary>
+    private static readonly Lazy<Dispatcher> UiDispatcher = new(() =>
+    {
+        if (Application.Current is { } current)
+        {
+            return current.Dispatcher;
+        }
+
+        var started = new TaskCompletionSource<Dispatcher>();
+        var thread = new Thread(() =>
+        {
+            var application = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            started.SetResult(application.Dispatcher);
+            application.Run();
+        }) { IsBackground = true, Name = "Plugin UI" };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return started.Task.Result;
+    });
+
     private readonly ILifetimeScope _scope;
     private bool _resourcesRegistered;
 
@@ -94,7 +120,8 @@ public sealed class DialogService : IDialogService
 
     private static void OnUiThread(Action action)
     {
-        if (Application.Current?.Dispatcher is { } dispatcher && !dispatcher.CheckAccess())
+        var dispatcher = UiDispatcher.Value;
+        if (!dispatcher.CheckAccess())
         {
             dispatcher.Invoke(action);
         }

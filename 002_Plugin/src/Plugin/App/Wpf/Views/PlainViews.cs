@@ -1,4 +1,3 @@
-using System.Reactive.Disposables;
 using System.Windows;
 using System.Windows.Controls;
 using Plugin.App.Wpf.ViewModels;
@@ -17,11 +16,11 @@ public abstract class PlainView<TViewModel> : UserControl, IViewFor<TViewModel> 
         var close = new Button { Content = "Закрыть", Padding = new Thickness(24, 8, 24, 8), Margin = new Thickness(8, 0, 0, 0) };
         Content = new StackPanel { Margin = new Thickness(16), Children = { title, new StackPanel { Orientation = Orientation.Horizontal, Children = { apply, close } } } };
 
-        this.WhenActivated(disposables =>
+        this.WhenActivated(_ =>
         {
             title.Text = ViewModel?.UrlPathSegment;
-            this.BindCommand(ViewModel, x => x.ApplyCommand, _ => apply).DisposeWith(disposables);
-            this.BindCommand(ViewModel, x => x.CloseCommand, _ => close).DisposeWith(disposables);
+            apply.Command = ViewModel?.ApplyCommand;
+            close.Command = ViewModel?.CloseCommand;
         });
     }
 
