@@ -27,6 +27,7 @@ public class YandexPayTests
         Assert.Equal("YAQR-J3", Harness.YandexPay.Sessions[harness.Data(order, OrderExtensions.QuickPayIdKey)]);
         Assert.Equal("YAQR-J3", JsonConvert.DeserializeObject<YPayData>(harness.Data(order, YPayService.YPayDataKey)).CpqrPayload);
         Assert.Equal("True", harness.Data(order, YPayService.UseYPayAttributeKey));
+        Assert.False(harness.Call<ResultExternalCommand>("AddTokenToOrder", Token(order, "QR-0001")).IsSuccess);
     }
 
     [Fact]

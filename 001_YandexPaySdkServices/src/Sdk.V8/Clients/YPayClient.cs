@@ -40,7 +40,7 @@ public sealed class YPayClient : IYPayClient, IDisposable
     private HttpResponseMessage Send(HttpMethod method, string path, object body)
     {
         var configuration = _configurationFactory();
-        var request = new HttpRequestMessage(method, configuration.ApiUrl.TrimEnd('/') + "/" + path);
+        using var request = new HttpRequestMessage(method, configuration.ApiUrl.TrimEnd('/') + "/" + path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Api-Key", configuration.ApiKey);
         if (body != null)
         {

@@ -192,7 +192,7 @@ public class YPayService : IYPayService, IDisposable
     /// <returns></returns>
     public bool StartSession(YPayData data, IOperationService operationService,bool tryCheckin = false)
     {
-        if (data != null && !data.CpqrPayload.StartsWith("YAQR"))
+        if (data != null && data.CpqrPayload?.StartsWith("YAQR") != true)
         {
             _logger.WithoutSentry().Warning("Неверный формат cpqr: {cpqr}. Сессия оплаты не будет открыта.",data?.CpqrPayload);
             return false;
@@ -336,7 +336,7 @@ public class YPayService : IYPayService, IDisposable
                 operationService.TryEditCurrentOrder(args =>
                 {
                     order = args.Item2.TryGetOrderById(order.Id);
-                    AddClientToOrder(args.Item2, args.Item1, client);
+                    AddClientToOrder(args.Item2, order, client);
                     order = args.Item2.TryGetOrderById(order.Id);
                 });
             }
@@ -387,7 +387,7 @@ public class YPayService : IYPayService, IDisposable
         var client = operationService.TryGetClientByPhone(loyaltyValue, _credentials);
         client ??= operationService
             .SearchClients(loyaltyValue, _credentials, SearchType.Substring, ClientFields.CardNumber)
-            .FirstOrDefault();
+            .FirstOrDefault(x => x.CardNumber == loyaltyValue);
 
         return client;
     }
@@ -429,7 +429,7 @@ public class YPayService : IYPayService, IDisposable
     /// <param name="operationService"></param>
     public void RemoveYToken(Guid orderId, bool removePaymentItem, IOperationService operationService)
     {
-        var order = _operationService.TryGetOrderById(orderId);
+        var order = _operationService.TryGetOrderById(orderId) ?? throw new EntityNotFoundException(orderId, typeof(IOrder));
         RemoveYToken(order, removePaymentItem, operationService);
     }
     
@@ -848,7 +848,7 @@ public class YPayService : IYPayService, IDisposable
             _logger.Information("[{method}] Get YPayData: {@data}", nameof(AddTokenCallback), arg.Content);
            
             var success = StartSession(arg.Content, _operationService);
-            result.IsSuccess = true;
+            result.IsSuccess = success;
         }
         catch (Exception ex)
         {
