@@ -1,5 +1,6 @@
 using System.Linq;
 using Newtonsoft.Json;
+using Plugin.Sdk.Interfaces;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Host;
 using Xunit;
@@ -52,6 +53,9 @@ public class YandexPayTests
         Assert.Equal(Harness.YandexPay.Transactions.Values.Single(x => x.OrderId == order.Id).YandexOrderId, yandexOrderId);
         Assert.False(harness.Order(order.Id).ExternalData[YPayService.YPayOrderIdKey].IsPublic);
         Assert.Equal("YAQR-J7", yPayService.GetToken(order, harness.Front));
+
+        harness.Resolve<IExternalDataService>().SetOrderExternalData(YPayService.YPayOrderIdKey, "", order);
+        Assert.Null(yPayService.GetOrderId(order, harness.Front));
     }
 
     [Fact]

@@ -40,6 +40,10 @@ public sealed class ExternalDataService : IExternalDataService
         {
             _ram[(order.Id, key)] = value;
         }
+        else
+        {
+            _ram.TryRemove((order.Id, key), out _);
+        }
 
         if (options is { IsPublic: true, SwitchPublicToPrivateWhenOrderClosed: true })
         {

@@ -36,7 +36,7 @@ namespace Plugin.App.Services
         public IObservable<string> ScanReceived => _scanReceived.AsObservable();
 
 		/// <inheritdoc/>
-		public string ConnectedScannerPort => (_serialPort?.IsOpen ?? false) ? _serialPort.PortName : null;
+		public string ConnectedScannerPort => _serialPort is { IsOpen: true } port ? port.PortName : null;
 
 		/// <inheritdoc/>
         public IReadOnlyList<string> GetAccessComPorts()
@@ -63,7 +63,7 @@ namespace Plugin.App.Services
                 }
 
                 // Если сканер уже подключен к запрашиваемому порту, то просто ждем сканы от него.
-                if ((_serialPort?.IsOpen ?? false) && _serialPort.PortName.Equals(portName, StringComparison.OrdinalIgnoreCase))
+                if (_serialPort is { IsOpen: true } port && port.PortName.Equals(portName, StringComparison.OrdinalIgnoreCase))
                 {
                     return ScanReceived
                         .Timeout(scanWaitingDuration)
@@ -139,7 +139,7 @@ namespace Plugin.App.Services
             int dataBits = 8,
             StopBits stopBits = StopBits.One)
         {
-            if ((_serialPort?.IsOpen ?? false) && _serialPort.PortName.Equals(portName, StringComparison.OrdinalIgnoreCase))
+            if (_serialPort is { IsOpen: true } port && port.PortName.Equals(portName, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
@@ -336,9 +336,9 @@ namespace Plugin.App.Services
         {
             try
             {
-				if (!string.IsNullOrEmpty(_serialPort?.PortName)
-					&& _serialPort.PortName.Equals(portName, StringComparison.InvariantCultureIgnoreCase)
-					&& _serialPort.IsOpen)
+				if (_serialPort is { } port && !string.IsNullOrEmpty(port.PortName)
+					&& port.PortName.Equals(portName, StringComparison.InvariantCultureIgnoreCase)
+					&& port.IsOpen)
 				{
 					return true;
 				}

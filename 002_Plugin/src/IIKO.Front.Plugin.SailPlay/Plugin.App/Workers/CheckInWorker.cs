@@ -114,9 +114,9 @@ namespace Plugin.App.Workers
         private bool TryAddCommentByOrderExternalData(IEnumerable<IOrder> orders)
         {
             bool result = false;
-            try
+            foreach (var id in orders)
             {
-                foreach (var id in orders)
+                try
                 {
                     IOrder order = OperationService.GetOrderById(id.Id);
                     var externalData = OperationService.TryGetOrderExternalDataByKey(order, _checkInScannedValueKey);
@@ -160,10 +160,10 @@ namespace Plugin.App.Workers
                         }
                     }
                 }
-            }
-            catch (Exception er)
-            {
-                Logger.Error(er, er.Message);
+                catch (Exception er)
+                {
+                    Logger.Error(er, er.Message);
+                }
             }
 
             return result;

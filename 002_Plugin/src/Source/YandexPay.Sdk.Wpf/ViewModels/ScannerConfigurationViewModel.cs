@@ -110,6 +110,14 @@ public class ScannerConfigurationViewModel : ReactiveObject, IRoutableViewModel,
                 (url, checking, soundBusy) => !string.IsNullOrWhiteSpace(url) && !checking && !soundBusy))
             .DisposeWith(_disposables);
 
+        PlaySoundCommand.ThrownExceptions.Merge(SaveCommand.ThrownExceptions)
+            .Subscribe(ex =>
+            {
+                _onError(ex);
+                Close();
+            })
+            .DisposeWith(_disposables);
+
         Dispatcher.Invoke(() =>
         {
             Scanners = _deviceService.GetAccessComPorts();
