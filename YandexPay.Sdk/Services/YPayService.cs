@@ -59,7 +59,7 @@ public class YPayService : IYPayService, IDisposable
 
     #region  Имена Внешних операций
     
-    public const string GetPyamentTypeIdOperationName = "GetPaymentTypeId";
+    public const string GetPaymentTypeIdOperationName = "GetPaymentTypeId";
 
     public const string AddTokenOperationName = "AddTokenToOrder";
     
@@ -247,13 +247,13 @@ public class YPayService : IYPayService, IDisposable
             order = operationService.TryGetOrderById(order.Id);
             var loyaltyValue = response.MerchantPayload;
 
-            var loyaltyIds = response.Loyalty?
+            var loyaltyId = response.Loyalty?
                                  .Where(x => x?.LoyaltyIds != null)
                                  .SelectMany(x => x.LoyaltyIds)
                                  .FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)); 
 
 
-            loyaltyValue ??= loyaltyIds;
+            loyaltyValue ??= loyaltyId;
 
             if (string.IsNullOrWhiteSpace(loyaltyValue))
             {
@@ -410,7 +410,7 @@ public class YPayService : IYPayService, IDisposable
                 var paymentId = GetPaymentId(operationService);
                 if (paymentId != null)
                 {
-                    var result = RemoveYandexQuicPayment(paymentId.Value, order, operationService);
+                    var result = RemoveYandexQuickPayment(paymentId.Value, order, operationService);
                 }
             }
             _logger.Information($"Remove YPayData for order {order.Number}.");
@@ -440,7 +440,7 @@ public class YPayService : IYPayService, IDisposable
     /// <param name="order"></param>
     /// <param name="operationService"></param>
     /// <returns></returns>
-    private bool RemoveYandexQuicPayment(Guid paymentId, IOrder order,IOperationService operationService)
+    private bool RemoveYandexQuickPayment(Guid paymentId, IOrder order,IOperationService operationService)
     {
         order = operationService.GetOrderById(order.Id);
         var paymentItem = order.Payments.FirstOrDefault(q => q.Type.Id.Equals(paymentId));
@@ -590,7 +590,7 @@ public class YPayService : IYPayService, IDisposable
             {
                 _logger.Information("[{method}] YaPay payment already in order, deleting before re-add. Type={PaymentName}:{PaymentId}, Sum={Sum}", 
                     nameof(AddYPaymentItem), payment.Name, payment.Id, GetYandexPaymentSum(order, payment.Id));
-                if (!RemoveYandexQuicPayment(payment.Id, order, operationService))
+                if (!RemoveYandexQuickPayment(payment.Id, order, operationService))
                 {
                     _logger.Warning("[{method}] Exit: failed to remove existing YaPay payment", nameof(AddYPaymentItem));
                     return false;
@@ -659,7 +659,7 @@ public class YPayService : IYPayService, IDisposable
             {
                 _logger.Information("[{method}] YaPay payment already in order, deleting before re-add. Type={PaymentName}:{PaymentId}, Sum={Sum}", 
                     nameof(AddYPaymentItem), payment.Name, payment.Id, GetYandexPaymentSum(order, payment.Id));
-                if (!RemoveYandexQuicPayment(payment.Id, order, operationService))
+                if (!RemoveYandexQuickPayment(payment.Id, order, operationService))
                 {
                     _logger.Warning("[{method}] Exit: failed to remove existing YaPay payment", nameof(AddYPaymentItem));
                 }
@@ -770,7 +770,7 @@ public class YPayService : IYPayService, IDisposable
     /// </summary>
     public void Start()
     {
-        _operationService.RegisterExternalOperation<string, Guid?>(ServiceName,GetPyamentTypeIdOperationName,GetPaymentTypeId,_logger).DisposeWith(_disposables);
+        _operationService.RegisterExternalOperation<string, Guid?>(ServiceName,GetPaymentTypeIdOperationName,GetPaymentTypeId,_logger).DisposeWith(_disposables);
         _operationService.RegisterExternalOperation<YPayData, ResultExternalCommand>(ServiceName, 
                 AddTokenOperationName, AddTokenCallback, _logger)
             .DisposeWith(_disposables);

@@ -178,7 +178,7 @@ public class SailPlayTests
         front.Products.AddRange(new[] { soup, beer });
         front.Groups.AddRange(new[] { menu, kitchen, new ProductGroup { Name = "Напитки", Number = "3", Products = { beer } } });
 
-        Assert.Equal(new[] { soup }, front.GetProductsByHostRestraunt());
+        Assert.Equal(new[] { soup }, front.GetProductsByHostRestaurant());
         Assert.Equal(new[] { menu, kitchen }, front.GetProductGroupsByHostRestaurant());
 
         var byId = new ProductSendSettings { SendingById = true, Brand = "Кофейня" };

@@ -61,9 +61,9 @@ namespace Plugin.App.Workers
         /// </summary>
         private readonly RemoteConfigurationService<SailPlayPluginConfig> _configurationService;
         /// <summary>
-        /// Artickle Из блюда Check-in
+        /// Article из блюда Check-in
         /// </summary>
-        private readonly string _artickle = "13579024680135790123";
+        private readonly string _article = "13579024680135790123";
         /// <summary>
         /// Дополнительное поле для чека - отсканированное внешее значение
         /// </summary>
@@ -98,7 +98,7 @@ namespace Plugin.App.Workers
                 var orders = OperationService.GetOrders(false, true)
                     .Where(o => (int)o.Status < 1)
                     .Where(o => o.Items != null)
-                    .Where(o => !o.Items.GetProducts(_sailPlayBasketService.GetSendingSettings()).Any(p => p.Sku == _artickle))?.ToList();
+                    .Where(o => !o.Items.GetProducts(_sailPlayBasketService.GetSendingSettings()).Any(p => p.Sku == _article))?.ToList();
                 TryAddCommentByOrderExternalData(orders);
             }
             catch (Exception er)
@@ -114,11 +114,11 @@ namespace Plugin.App.Workers
         private bool TryAddCommentByOrderExternalData(IEnumerable<IOrder> orders)
         {
             bool result = false;
-            foreach (var id in orders)
+            foreach (var openOrder in orders)
             {
                 try
                 {
-                    IOrder order = OperationService.GetOrderById(id.Id);
+                    IOrder order = OperationService.GetOrderById(openOrder.Id);
                     var externalData = OperationService.TryGetOrderExternalDataByKey(order, _checkInScannedValueKey);
                     Clients.SailPlay.Models.UserData userData = null;
                     if (!string.IsNullOrEmpty(externalData))
@@ -139,7 +139,7 @@ namespace Plugin.App.Workers
                             continue;
                         }
 
-                        if (userData != null && userData?.Status == ResponceStatus.Ок)
+                        if (userData != null && userData?.Status == ResponceStatus.Success)
                         {
                             var user = _orderUserService.GetUserData(order);
                             if (userData == user)

@@ -34,15 +34,15 @@ namespace Plugin.App.Workers
         private readonly ILifetimeScope _scope;
         private SailPlayPluginConfig _pluginConfig;
 
-        public SendOrdersWorker(ILogger logger, Resto.Front.Api.IOperationService operationService, IOrderSplitService orderService, IExternalDataService safeExternalDataService, RemoteConfigurationService<SailPlayPluginConfig> _configurationService, ILifetimeScope scope) : base(nameof(SendOrdersWorker), 30.Seconds(), logger)
+        public SendOrdersWorker(ILogger logger, Resto.Front.Api.IOperationService operationService, IOrderSplitService orderService, IExternalDataService safeExternalDataService, RemoteConfigurationService<SailPlayPluginConfig> configurationService, ILifetimeScope scope) : base(nameof(SendOrdersWorker), 30.Seconds(), logger)
         {
             _scope = scope;
             _orderService = orderService;
             _operationService = operationService;
             _externalDataService = safeExternalDataService;
             LoyaltyService = _scope.Resolve<ILoyaltySailPlayService>();
-            _pluginConfig = _configurationService.Get();
-            _configurationService.Changed.WhereNotNull()
+            _pluginConfig = configurationService.Get();
+            configurationService.Changed.WhereNotNull()
                 .Throttle(2.Seconds())
                 .Subscribe(conf =>
                 {
@@ -58,20 +58,20 @@ namespace Plugin.App.Workers
                 if (_pluginConfig.PluginDisabled) return;
 
                 var terminalId = _operationService.GetHostTerminal().Id;
-                var entity =
+                var orders =
                     _operationService.GetOrders(false, false)
                         .Where(item => item.Status == OrderStatus.Closed && item.OpenTime > System.DateTime.Now.Subtract(TimeSpan.FromDays(10)) && item.LastChangedTerminalId == terminalId)
                         .Where(x => x.IsUseOrder(_pluginConfig))
                         .AsQueryable();
 
-                var sendOrDeclineOrders = entity.Where(item => !item.IsSent(_externalDataService, Logger)).ToList();
+                var sendOrDeclineOrders = orders.Where(item => !item.IsSent(_externalDataService, Logger)).ToList();
                 if (sendOrDeclineOrders.Any())
                 {
                     Logger.Information("[{WorkerName}] Заказы подлежащие отправке: {Orders}", nameof(SendOrdersWorker), sendOrDeclineOrders.Select(x => $"{x.Number.ToString()}:{x.Id.ToString()}"));
                     sendOrDeclineOrders.ForEach(item => SendOrder(item));
                 }
 
-                var sendOrDeclineSplitOrders = entity.Where(entity => entity.ShouldSendSplitOrder(_externalDataService)).ToList();
+                var sendOrDeclineSplitOrders = orders.Where(item => item.ShouldSendSplitOrder(_externalDataService)).ToList();
                 if (sendOrDeclineSplitOrders.Any())
                 {
                     sendOrDeclineSplitOrders = sendOrDeclineSplitOrders

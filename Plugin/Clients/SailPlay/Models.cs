@@ -9,7 +9,6 @@ namespace Clients.SailPlay.Enums
     public enum ResponceStatus
     {
         [EnumMember(Value = "ok")] Success,
-        Ок = Success,
         [EnumMember(Value = "error")] Error
     }
 

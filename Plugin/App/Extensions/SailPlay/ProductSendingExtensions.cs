@@ -75,7 +75,7 @@ public static class ProductSendingExtensions
     /// </summary>
     /// <param name="operationService">Сервис операций, предоставляющий доступ к данным о терминальных группах, секциях и товарах.</param>
     /// <returns>Список товаров, у которых секция пересекается с секциями терминальной группы.</returns>
-    public static IReadOnlyList<IProduct> GetProductsByHostRestraunt(this IOperationService operationService)
+    public static IReadOnlyList<IProduct> GetProductsByHostRestaurant(this IOperationService operationService)
     {
         var hostTerminalGroup = operationService.GetHostTerminalsGroup();
         var terminalsGroupSections =
