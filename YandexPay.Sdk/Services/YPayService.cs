@@ -410,7 +410,7 @@ public class YPayService : IYPayService, IDisposable
                 var paymentId = GetPaymentId(operationService);
                 if (paymentId != null)
                 {
-                    var result = RemoveYandexQuickPayment(paymentId.Value, order, operationService);
+                    RemoveYandexQuickPayment(paymentId.Value, order, operationService);
                 }
             }
             _logger.Information($"Remove YPayData for order {order.Number}.");
@@ -847,8 +847,7 @@ public class YPayService : IYPayService, IDisposable
         {
             _logger.Information("[{method}] Get YPayData: {@data}", nameof(AddTokenCallback), arg.Content);
            
-            var success = StartSession(arg.Content, _operationService);
-            result.IsSuccess = success;
+            result.IsSuccess = StartSession(arg.Content, _operationService);
         }
         catch (Exception ex)
         {

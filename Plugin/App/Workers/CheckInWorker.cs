@@ -96,7 +96,7 @@ namespace Plugin.App.Workers
                     return;
                 }
                 var orders = OperationService.GetOrders(false, true)
-                    .Where(o => (int)o.Status < 1)
+                    .Where(o => o.Status < OrderStatus.Bill)
                     .Where(o => o.Items != null)
                     .Where(o => !o.Items.GetProducts(_sailPlayBasketService.GetSendingSettings()).Any(p => p.Sku == _article))?.ToList();
                 TryAddCommentByOrderExternalData(orders);

@@ -298,7 +298,7 @@ public class ScannerConfigurationViewModel : ReactiveObject, IRoutableViewModel,
             if (HostScreen is not AppRouterScreen screen)
                 return;
 
-            ((Window)screen.View).Close();
+            screen.View.Close();
         }
         finally
         {
